@@ -1,9 +1,6 @@
 using SimplySim.Dynamics;
 using SimplySim.Maths;
 using SimplySim.Simulation.Engine;
-using SimplySim.Xna.Content;
-using SimplySim.Xna.Content.ContentControllers;
-using SimplySim.Xna.Utilities;
 using SimplySim.Xna.Engine.Scene;
 using SimplySim.Xna.Engine.Controllers;
 using SimplySim.Xna.Engine.Entities;

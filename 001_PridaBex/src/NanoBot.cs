@@ -3,9 +3,6 @@ using System.IO;
 using SimplySim.Dynamics;
 using SimplySim.Maths;
 using SimplySim.Simulation.Engine;
-using SimplySim.Xna.Content;
-using SimplySim.Xna.Content.ContentControllers;
-using SimplySim.Xna.Utilities;
 using SimplySim.Xna.Engine.Scene;
 using SimplySim.Xna.Engine.Controllers;
 using SimplySim.Xna.Engine.Entities;
@@ -16,7 +13,7 @@ using SimplySim;
 
 using Microsoft.Xna.Framework;
 
-using LuaInterface;
+using NLua;
 
 namespace PridaBex
 {
@@ -201,9 +198,10 @@ namespace PridaBex
 
             try
             {
-                // The script text is loaded lazily on the first step so that AIScript can be
-                // assigned after construction. The script is expected to redefine Run.
-                if (_isFirst)
+                // The script text is loaded on the first step that has it, so that AIScript can be
+                // assigned after construction (a client's script comes later, over the network).
+                // The script is expected to redefine Run.
+                if (_isFirst && AIScript != null)
                 {
                     this.LoadScript();
                     _isFirst = false;
@@ -542,12 +540,11 @@ namespace PridaBex
         public bool IsNextObstacleWall()
         {
             RayHit ray = _world.Base.RayCastClosest(this.TractorRay);
-            // Any obstacle within view range counts, not only walls, because the ray hits the
-            // closest thing of any kind.
+            // Within view range, the closest obstacle is a wall unless it is a robot.
             if (ray.Distance > MaxDistanceView)
                 return false;
             else
-                return true;
+                return !IsNextObstacleEnemy();
         }
 
         public double GetEnemyShooterNb()

@@ -6,15 +6,11 @@ using System.Linq;
 using SimplySim.Dynamics;
 using SimplySim.Maths;
 using SimplySim.Xna.Engine;
-using SimplySim.Xna.Engine.Components;
-using SimplySim.Xna.Engine.Features.Animations;
 using SimplySim.Xna.Engine.Scene;
 using SimplySim.Xna.Engine.Scene.Controllers;
 using SimplySim.Simulation.Engine;
-using SimplySim.Simulation.Engine.Construction;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Input;
-using SimplySim.CustomDynamics;
 using SimplySim.Xna.Engine.Lights;
 
 
@@ -480,6 +476,9 @@ namespace PridaBex
 
 
             _session.Update();
+            // The session may have ended, and been dropped, in its Update.
+            if (_session == null)
+                return;
 
             NetworkReadInput();
 

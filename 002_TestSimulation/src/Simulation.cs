@@ -13,13 +13,10 @@ using SimplySim.Xna.Engine.Config;
 using SimplySim.Xna.Engine.Scene.Controllers;
 using Microsoft.Xna.Framework.Input;
 using PridaBex;
-using SimplySim.Xna.Engine.Utils;
 using SimplySim.Dynamics.PhysX;
-using SimplySim.Simulation.Engine.Tests;
 using System.Xml.Serialization;
-using SimplySim.Xna.Engine.Content;
-using System.Media;
 using Microsoft.Xna.Framework.Net;
+using Construction = PridaBex.Construction;
 
 
 namespace TestSimulation
