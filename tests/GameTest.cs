@@ -72,11 +72,17 @@ namespace Tests
             }
         }
 
-        protected bool StepsUntil(string printed, int maxCount, params Simulation[] simulations)
+        /// <summary>
+        /// Steps until done, waiting a moment between frames; false if it never was.
+        /// </summary>
+        protected static bool StepsUntil(Func<bool> done, int maxCount, params Simulation[] simulations)
         {
-            for (int i = 0; i < maxCount && !Output.Contains(printed); i++)
+            for (int i = 0; i < maxCount && !done(); i++)
+            {
                 Steps(1, simulations);
-            return Output.Contains(printed);
+                Thread.Sleep(1);
+            }
+            return done();
         }
 
         /// <summary>

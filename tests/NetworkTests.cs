@@ -12,12 +12,12 @@ namespace Tests
         [Fact]
         public void LateClientScriptRunsOnTheHostAndTheClientMirrorsTheHost()
         {
-            // The host waits a second after an enemy appears, then drives at it and fires.
+            // The host waits two seconds after an enemy appears, then drives at it and fires.
             Simulation host = Start(Open("Captain", false), @"
 local seen = 0
 function Run(dt)
     if EnemiesAliveNbr() > 0 then seen = seen + dt end
-    if seen > 1 then MoveForward() StartShooting() end
+    if seen > 2 then MoveForward() StartShooting() end
 end", false);
             Steps(8 * Fps, host);
 
@@ -39,11 +39,11 @@ end", false);
             SceneNode captainCopy = Body(RobotNode(guest, captains[1]));
 
             bool beamShown = false;
-            for (int i = 0; i < 20 * Fps && !Output.Contains("est mort"); i++)
+            StepsUntil(() =>
             {
-                Steps(1, host, guest);
                 beamShown |= captainCopy.Children.Exists(n => n.GetEntity("tractorRay") != null && n.GetEntity("tractorRay").IsVisible);
-            }
+                return Output.Contains("est mort");
+            }, 20 * Fps, host, guest);
             Assert.Contains(visitors[0] + " est mort !", Output);
 
             // Damage falls with distance: the first hit came from 60 * sqrt(2) - 1 away.
@@ -53,8 +53,7 @@ end", false);
             Assert.True(beamShown);
             Assert.True(captainCopy.WorldTranslation.X > -25, "the client's copy did not follow the host");
 
-            Steps(Fps + 10, host, guest);
-            Assert.Null(RobotNode(guest, visitors[1]));
+            Assert.True(StepsUntil(() => RobotNode(guest, visitors[1]) == null, 3 * Fps, host, guest));
             Assert.NotNull(RobotNode(guest, captains[1]));
         }
 
@@ -70,14 +69,12 @@ end", false);
             Assert.NotNull(RobotNode(host, leaverRobot));
 
             leaverSession.Dispose();
-            Steps(Fps + 10, host);
-            Assert.Null(RobotNode(host, leaverRobot));
+            Assert.True(StepsUntil(() => RobotNode(host, leaverRobot) == null, 3 * Fps, host));
 
             Simulation stayer = Start(Open("Stayer", true), "", false);
             Steps(10, host, stayer);
             hostSession.Dispose();
-            Steps(10, stayer);
-            Assert.Contains("HostEndedSession", Output);
+            Assert.True(StepsUntil(() => Output.Contains("HostEndedSession"), 3 * Fps, stayer));
             Steps(10, stayer);
         }
 

@@ -32,7 +32,7 @@ end", true);
             Steps(2, host);
             string dummy = Ray(host, -5, -5, 1, 1).Actor.Name.Split('.')[0];
 
-            Assert.True(StepsUntil(" est mort !", 20 * Fps, host), Output);
+            Assert.True(StepsUntil(() => Output.Contains(" est mort !"), 20 * Fps, host), Output);
             Assert.Contains(dummy + " est mort !", Output);
             Steps(1, host);
             SceneNode body = Body(RobotNode(host, dummy));

@@ -529,6 +529,8 @@ namespace Microsoft.Xna.Framework.Net
                         client.Send(JoinedMessage, w => { w.Write(gamer.Id); w.Write(gamer.Gamertag); });
                     }
                     known.Add(gamer);
+                    _clients.Add(connection);
+                    Enqueue(() => AddGamer(gamer));
                     connection.Send(WelcomeMessage, w =>
                     {
                         w.Write(gamer.Id);
@@ -539,8 +541,6 @@ namespace Microsoft.Xna.Framework.Net
                             w.Write(g.Gamertag);
                         }
                     });
-                    _clients.Add(connection);
-                    Enqueue(() => AddGamer(gamer));
                 }
             }
             catch (Exception)
