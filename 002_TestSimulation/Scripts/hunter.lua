@@ -1,4 +1,5 @@
--- Turns until an enemy is in view, then closes in on it and fires the tractor beam.
+-- Roams the arena, turning away from walls, and fires the tractor beam at any enemy in view,
+-- closing in on it.
 function Run(dt)
     if IsNextObstacleEnemy() then
         StopTurning()
@@ -10,7 +11,12 @@ function Run(dt)
         end
     else
         StopShooting()
-        StopMoving()
-        TurnRight()
+        MoveForward()
+        local distance = DistanceToNextObstacle()
+        if distance ~= -1 and distance < 10 then
+            TurnRight()
+        else
+            StopTurning()
+        end
     end
 end

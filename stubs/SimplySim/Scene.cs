@@ -480,7 +480,7 @@ namespace SimplySim.Xna.Engine.Resources
 
     public class MaterialParameterValue
     {
-        private MaterialParameter _parameter;
+        private MaterialParameter _parameter = null;
         private object _value;
 
         public MaterialParameter Parameter
@@ -497,7 +497,7 @@ namespace SimplySim.Xna.Engine.Resources
 
     public class MaterialParameter
     {
-        private EffectParameter _parameter;
+        private EffectParameter _parameter = null;
 
         public EffectParameter Parameter
         {
