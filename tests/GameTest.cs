@@ -49,11 +49,16 @@ namespace Tests
             return session;
         }
 
-        protected static Simulation Start(NetworkSession session, string script, bool training)
+        protected static string ScriptFile(string script)
         {
             string path = Path.GetTempFileName();
             File.WriteAllText(path, script);
-            Simulation simulation = new Simulation(session, path, training);
+            return path;
+        }
+
+        protected static Simulation Start(NetworkSession session, string script, bool training)
+        {
+            Simulation simulation = new Simulation(session, ScriptFile(script), training);
             simulation.CreateScene();
             return simulation;
         }

@@ -46,11 +46,6 @@ namespace SimplySim.Xna.Engine.Scene
             _name = name;
         }
 
-        public string Name
-        {
-            get { return _name; }
-        }
-
         public SceneNode Parent
         {
             get { return _parent; }
@@ -310,7 +305,7 @@ namespace SimplySim.Xna.Engine.Entities
             _name = name;
         }
 
-        public string Name
+        internal string Name
         {
             get { return _name; }
         }

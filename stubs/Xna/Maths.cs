@@ -60,11 +60,6 @@ namespace Microsoft.Xna.Framework
             return new Vector3(v.X * s, v.Y * s, v.Z * s);
         }
 
-        public static Vector3 operator *(float s, Vector3 v)
-        {
-            return v * s;
-        }
-
         /// <summary>
         /// Rotates the vector by the quaternion (q v q^-1).
         /// </summary>
