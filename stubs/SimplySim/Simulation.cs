@@ -179,7 +179,7 @@ namespace SimplySim.Simulation.Engine
                 DynamicActor actor = (DynamicActor)body.Actor;
                 if (body.Node == null)
                     continue;
-                Vector3 position = actor.WorldPose.t;
+                Vector3 position = actor.GlobalCenterOfMass;
                 body.Node.WorldRotation = actor.WorldRotation;
                 body.Node.WorldTranslation = new Microsoft.Xna.Framework.Vector3(position.X, position.Y, position.Z);
             }
