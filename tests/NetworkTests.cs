@@ -22,11 +22,13 @@ end", false);
             Steps(8 * Fps, host);
 
             // Joins after the host's wait, and sends its script a few host frames later; the
-            // script reports the first hit it takes, once.
+            // script fires its beam once, then reports the first hit it takes, once.
             NetworkSession guestSession = Open("Visitor", true);
             Steps(5, host);
             Simulation guest = Start(guestSession, @"
+local fired = false
 function Run(dt)
+    if not fired then StartShooting() StopShooting() fired = true end
     if HP() < 100 then
         error(string.format('hit %.2f %d %s %.2f', HP(), GetEnemyShooterNb(), tostring(IsShootingOnMe()), GetEnemyShootingAngle(0)))
     end
@@ -45,6 +47,9 @@ end", false);
                 return Output.Contains("est mort");
             }, 20 * Fps, host, guest);
             Assert.Contains(visitors[0] + " est mort !", Output);
+            // Its own beam's particle timer does not stop the explosion.
+            Steps(1, host, guest);
+            Assert.Equal(3, Body(RobotNode(host, visitors[0])).Entities.Count);
 
             // Damage falls with distance: the first hit came from 60 * sqrt(2) - 1 away.
             double expectedHp = 100 - (1.0 / Fps / 0.017) * (1 - (60 * Math.Sqrt(2) - 1) / Math.Sqrt(2 * 80 * 80));

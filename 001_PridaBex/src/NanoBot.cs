@@ -55,6 +55,7 @@ namespace PridaBex
         private RayHit _ray;
         private SimplySim.DataModel.SimplyParticle _tractorParticle;
         private float _elapsedTime;
+        private float _destructionTime;
         private bool _hasParticles;
 
         private float _particleDuration;
@@ -541,7 +542,7 @@ namespace PridaBex
         {
             RayHit ray = _world.Base.RayCastClosest(this.TractorRay);
             // Within view range, the closest obstacle is a wall unless it is a robot.
-            if (ray.Distance > MaxDistanceView)
+            if (ray == null || ray.Distance > MaxDistanceView)
                 return false;
             else
                 return !IsNextObstacleEnemy();
@@ -676,7 +677,7 @@ namespace PridaBex
 
         private void DisableTractorRay(float timeStep)
         {
-            Shoot = false;
+            _isShooting = false;
             StandBy(timeStep);
         }
 
@@ -761,13 +762,13 @@ namespace PridaBex
         {
             // The first call spawns the explosion effects. Later calls count up until half the
             // explosion duration has passed.
-            if (_elapsedTime == 0f)
+            if (_destructionTime == 0f)
             {
                 NodeBody.AttachEntity(_construct.XnaEngineConstruct.CreateParticle(_explodeParticle));
                 NodeBody.AttachEntity(_construct.XnaEngineConstruct.CreateParticle(_destructionParticle1));
                 NodeBody.AttachEntity(_construct.XnaEngineConstruct.CreateParticle(_destructionParticle2));
             }
-            else if (_elapsedTime >= _particleDuration)
+            else if (_destructionTime >= _particleDuration)
             {
                 NodeObject.DetachAllControllers(true);
                 NodeObject.DetachAllEntities(true);
@@ -784,12 +785,12 @@ namespace PridaBex
                     _body.Destroy();
                     _world.Base.RemoveActuator(this);
                 });
-                // Resets the timer, which is shared with the beam particle timer.
-                _elapsedTime = 0f;
+                // Resets the destruction timer.
+                _destructionTime = 0f;
                 return true;
             }
 
-            _elapsedTime += timeStep;
+            _destructionTime += timeStep;
             return false;
         }
     }

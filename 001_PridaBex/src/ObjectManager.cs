@@ -257,7 +257,7 @@ namespace PridaBex
         public float DistanceToNextObstacle(NanoBot nb)
         {
             RayHit hit = _world.Base.RayCastClosest(nb.TractorRay);                                 // on lance le rayon (l'avant du robot)
-            return (hit.Distance > 40f) ? -1 : (float)hit.Distance;
+            return (hit == null || hit.Distance > 40f) ? -1 : (float)hit.Distance;
         }
 
         /*
@@ -279,7 +279,7 @@ namespace PridaBex
             foreach (MovingObject nano in _movingObjects.Values)                                     //on prend tous les NanoBots
             {
                 RayHit hit = _world.Base.RayCastClosest(((NanoBot)nano).TractorRay);                 // on lance le rayon (l'avant du robot)
-                if (hit.Actor.Name.Split('.')[0] == nb.Name                                          //on cherche si son rayon nous touche
+                if (hit != null && hit.Actor.Name.Split('.')[0] == nb.Name                                          //on cherche si son rayon nous touche
                     && ((NanoBot)nano).Shoot && nano.Name != nb.Name)                                //si il nous touche tout en tirant ce n'est pas nous
                     shooters.Add((NanoBot)nano);                                                     //on le met dans la liste
             }
@@ -311,7 +311,7 @@ namespace PridaBex
         public NanoBot getCible(NanoBot nb)
         {
             RayHit hit = _world.Base.RayCastClosest(nb.TractorRay);
-            if (hit.Distance > 40f)
+            if (hit == null || hit.Distance > 40f)
                 return null;
 
 
@@ -334,7 +334,7 @@ namespace PridaBex
             foreach (MovingObject nano in _movingObjects.Values)                                               //on prend tous les NanoBots
             {
                 NanoBot nb_enemy = (NanoBot)nano;
-                if (hit.Actor.Name.Split('.')[0] == nb_enemy.Name                       //on cherche si son rayon nous touche 
+                if (hit != null && hit.Actor.Name.Split('.')[0] == nb_enemy.Name                       //on cherche si son rayon nous touche 
                 && nb_enemy.Rotate <= Math.PI / 2 && nb_enemy.Rotate >= -Math.PI / 2)
                 {
                     return true;
@@ -355,7 +355,7 @@ namespace PridaBex
             foreach (MovingObject nano in _movingObjects.Values)                                               //on prend tous les NanoBots
             {
                 NanoBot nb_enemy = (NanoBot)nano;
-                if (hit.Actor.Name.Split('.')[0] == nb_enemy.Name                       //on cherche si son rayon nous touche 
+                if (hit != null && hit.Actor.Name.Split('.')[0] == nb_enemy.Name                       //on cherche si son rayon nous touche 
                 && (nb_enemy.Rotate > Math.PI / 2 || nb_enemy.Rotate < -Math.PI / 2))
                 {
                     return true;
@@ -376,7 +376,7 @@ namespace PridaBex
             foreach (MovingObject nano in _movingObjects.Values)                                               //on prend tous les NanoBots
             {
                 NanoBot nb_enemy = (NanoBot)nano;
-                if (hit.Actor.Name.Split('.')[0] == nb_enemy.Name                       //on cherche si son rayon nous touche 
+                if (hit != null && hit.Actor.Name.Split('.')[0] == nb_enemy.Name                       //on cherche si son rayon nous touche 
                 && nb_enemy.Rotate < 0)                                                 //et si sa rotation est inferieur a 0 il fuit
                 {
                     return true;
@@ -396,7 +396,7 @@ namespace PridaBex
             foreach (MovingObject nano in _movingObjects.Values)                                               //on prend tous les NanoBots
             {
                 NanoBot nb_enemy = (NanoBot)nano;
-                if (hit.Actor.Name.Split('.')[0] == nb_enemy.Name                       //on cherche si son rayon nous touche 
+                if (hit != null && hit.Actor.Name.Split('.')[0] == nb_enemy.Name                       //on cherche si son rayon nous touche 
                 && nb_enemy.Rotate >= 0)                                                 //et si sa rotation est superieure ou egal a 0 il nous a vu
                 {
                     return true;
@@ -417,7 +417,7 @@ namespace PridaBex
             {
                 RayHit hit = _world.Base.RayCastClosest(((NanoBot)mo).TractorRay);
 
-                string hitObject = hit.Actor.Name.Split('.')[0];
+                string hitObject = hit == null ? null : hit.Actor.Name.Split('.')[0];
                 MovingObject destroyableObject;
                 if (hit != null && _destroyableObjects.TryGetValue(hitObject, out destroyableObject)
                     && !_pendingDestroyableObjects.Contains(destroyableObject))
