@@ -100,7 +100,7 @@ namespace PridaBex
             
             // Spawns 2 units above the origin, turned a quarter turn about Y.
             _nodeNanoBot.WorldTranslation = new Microsoft.Xna.Framework.Vector3(0, 2, 0);
-            _nodeNanoBot.WorldRotation = Microsoft.Xna.Framework.Quaternion.CreateFromAxisAngle(Microsoft.Xna.Framework.Vector3.UnitY, (float)System.Math.PI / 2);
+            _nodeNanoBot.WorldRotation = Microsoft.Xna.Framework.Quaternion.CreateFromAxisAngle(Microsoft.Xna.Framework.Vector3.UnitY, MathHelper.PiOver2);
 
             // The robot's joints and actors are created asynchronously. These handlers capture the
             // drives and actors whose ids start with this robot's Name.
@@ -695,7 +695,7 @@ namespace PridaBex
             _tractorConeNode = NodeBody.CreateChildSceneNode();
             _tractorConeNode.AttachEntity(new BasicEntity("tractorCone", "Ressources/Traktor_cone"));
             _tractorConeNode.GetEntity("tractorCone").IsVisible = false;
-            _tractorConeNode.RelativeRotation = Microsoft.Xna.Framework.Quaternion.CreateFromAxisAngle(Microsoft.Xna.Framework.Vector3.UnitX, (float)System.Math.PI);
+            _tractorConeNode.RelativeRotation = Microsoft.Xna.Framework.Quaternion.CreateFromAxisAngle(Microsoft.Xna.Framework.Vector3.UnitX, MathHelper.Pi);
             _tractorConeNode.RelativeTranslation = Microsoft.Xna.Framework.Vector3.UnitZ * 0.3f;
         }
 

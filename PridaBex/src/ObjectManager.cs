@@ -257,7 +257,7 @@ namespace PridaBex
         public float DistanceToNextObstacle(NanoBot nb)
         {
             RayHit hit = _world.Base.RayCastClosest(nb.TractorRay);                                 // on lance le rayon (l'avant du robot)
-            return (hit == null || hit.Distance > 40f) ? -1 : (float)hit.Distance;
+            return (hit == null || hit.Distance > NanoBot.MaxDistanceView) ? -1 : (float)hit.Distance;
         }
 
         /*
@@ -311,7 +311,7 @@ namespace PridaBex
         public NanoBot getCible(NanoBot nb)
         {
             RayHit hit = _world.Base.RayCastClosest(nb.TractorRay);
-            if (hit == null || hit.Distance > 40f)
+            if (hit == null || hit.Distance > NanoBot.MaxDistanceView)
                 return null;
 
 
@@ -762,35 +762,35 @@ namespace PridaBex
          * */
         void MakeNanoInputs(int cmd, NanoBot nano)
         {
-            if ((cmd & 1) != 0)
+            if ((cmd & (int)Commande.MOVE_FRONT) != 0)
             {
                 nano.MoveForward();
             }
-            if ((cmd & 2) != 0)
+            if ((cmd & (int)Commande.MOVE_BACK) != 0)
             {
                 nano.MoveBackward();
             }
-            if ((cmd & 16) != 0)
+            if ((cmd & (int)Commande.TURN_LEFT) != 0)
             {
                 nano.TurnLeft();
             }
-            if ((cmd & 8) != 0)
+            if ((cmd & (int)Commande.TURN_RIGHT) != 0)
             {
                 nano.TurnRight();
             }
-            if ((cmd & 4) != 0)
+            if ((cmd & (int)Commande.MOVE_OFF) != 0)
             {
                 nano.StopMoving();
             }
-            if ((cmd & 32) != 0)
+            if ((cmd & (int)Commande.TURN_OFF) != 0)
             {
                 nano.StopTurning();
             }
-            if ((cmd & 64) != 0)
+            if ((cmd & (int)Commande.SHOOT_ON) != 0)
             {
                 nano.StartShooting();
             }
-            if ((cmd & 128) != 0)
+            if ((cmd & (int)Commande.SHOOT_OFF) != 0)
             {
                 nano.StopShooting();
             }

@@ -185,7 +185,7 @@ namespace TestSimulation
             solNode2.AttachController(_world.AddActor(sol2));
 
             // Turned 180 degrees about X so the ceiling plane faces down, back into the arena.
-            solNode2.WorldRotation = Quaternion.CreateFromAxisAngle(Vector3.UnitX, (float)Math.PI);
+            solNode2.WorldRotation = Quaternion.CreateFromAxisAngle(Vector3.UnitX, MathHelper.Pi);
             // The ceiling sits at Y = 40, well above the world's MaxBounds Y of 4, so the arena is
             // taller than the world bounds.
             solNode2.WorldTranslation = new Vector3(0, 40, 0);
@@ -207,7 +207,7 @@ namespace TestSimulation
             // Each wall plane is rotated a quarter turn so that it stands upright at its edge of
             // the 80 x 80 arena (X = ±40, Z = ±40); the axis sign differs from wall to wall so
             // that each plane is turned its own way.
-            solNode3.WorldRotation = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, (float)Math.PI / 2);
+            solNode3.WorldRotation = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathHelper.PiOver2);
 
             solNode3.WorldScale = scaleSol;
 
@@ -223,7 +223,7 @@ namespace TestSimulation
             solNode4.AttachController(_world.AddActor(sol4));
 
             solNode4.WorldTranslation = new Vector3(-40, 0, 0);
-            solNode4.WorldRotation = Quaternion.CreateFromAxisAngle(-Vector3.UnitZ, (float)Math.PI / 2);
+            solNode4.WorldRotation = Quaternion.CreateFromAxisAngle(-Vector3.UnitZ, MathHelper.PiOver2);
 
             solNode4.WorldScale = scaleSol;
 
@@ -239,7 +239,7 @@ namespace TestSimulation
             solNode5.AttachController(_world.AddActor(sol5));
 
             solNode5.WorldTranslation = new Vector3(0, 0, 40);
-            solNode5.WorldRotation = Quaternion.CreateFromAxisAngle(-Vector3.UnitX, (float)Math.PI / 2);
+            solNode5.WorldRotation = Quaternion.CreateFromAxisAngle(-Vector3.UnitX, MathHelper.PiOver2);
 
             solNode5.WorldScale = scaleSol;
 
@@ -254,7 +254,7 @@ namespace TestSimulation
             SceneNode solNode6 = _scene.RootNode.CreateChildSceneNode();
             solNode6.AttachController(_world.AddActor(sol6));
 
-            solNode6.WorldRotation = Quaternion.CreateFromAxisAngle(Vector3.UnitX, (float)Math.PI / 2);
+            solNode6.WorldRotation = Quaternion.CreateFromAxisAngle(Vector3.UnitX, MathHelper.PiOver2);
             solNode6.WorldTranslation = new Vector3(0, 0, -40);
 
             solNode6.WorldScale = scaleSol;
