@@ -395,13 +395,11 @@ namespace PridaBex
             {
                 if (Actor == null)
                     return 0.0f;
-                float yaw;
-                TransformMatrix worldPos = Actor.WorldPose;
-                SimplySim.Maths.Matrix mat = worldPos.M;
+                SimplySim.Maths.Matrix mat = Actor.WorldPose.M;
 
                 // Heading about Y from the body's rotation. The sign is negated so that positive
                 // values mean the direction scripts expect.
-                yaw = (float)System.Math.Atan2(mat.M31, Actor.WorldPose.M.M11) % MathHelper.TwoPi;
+                float yaw = (float)System.Math.Atan2(mat.M31, mat.M11) % MathHelper.TwoPi;
                 return (-yaw);
             }
 
@@ -702,7 +700,7 @@ namespace PridaBex
         public void LaunchTractorRay(RayHit ray)
         {
             // Stretches the beam mesh along -Z to the hit distance.
-            _tractorRayNode.RelativeScale = new Microsoft.Xna.Framework.Vector3(1f,1f, (float)(-ray.Distance));
+            _tractorRayNode.RelativeScale = new Microsoft.Xna.Framework.Vector3(1f,1f, -ray.Distance);
 
             _tractorRayNode.GetEntity("tractorRay").IsVisible = true;
             _tractorConeNode.GetEntity("tractorCone").IsVisible = true;
@@ -712,7 +710,7 @@ namespace PridaBex
                 foreach (var param in renderableMesh[0].Settings[0].Parameters)
                 {
                     if (param.Parameter.Parameter.Name == "UVTile")
-                        param.Value = (float)ray.Distance / 2f;
+                        param.Value = ray.Distance / 2f;
                 }
             }
 

@@ -223,7 +223,7 @@ namespace PridaBex
             _movingObjects.Add(movingObj.Name, movingObj);
             _world.Base.Dispatcher.Schedule(() =>
             {
-                _world.Base.AddActuator((IActuator)movingObj);
+                _world.Base.AddActuator(movingObj);
             });
 
             // put the object at the desired world position
@@ -257,7 +257,7 @@ namespace PridaBex
         public float DistanceToNextObstacle(NanoBot nb)
         {
             RayHit hit = _world.Base.RayCastClosest(nb.TractorRay);                                 // on lance le rayon (l'avant du robot)
-            return (hit == null || hit.Distance > NanoBot.MaxDistanceView) ? -1 : (float)hit.Distance;
+            return (hit == null || hit.Distance > NanoBot.MaxDistanceView) ? -1 : hit.Distance;
         }
 
         /*
@@ -495,7 +495,7 @@ namespace PridaBex
             // Update our MovingObjects here on the server.
             foreach (MovingObject mo in _movingObjects.Values)
             {
-                if (mo != null && ((NanoBot)mo).Actor != null)
+                if (mo != null && mo.Actor != null)
                 {
                     ((NanoBot)mo).ExecuteScript(timeStep);
                 }
@@ -645,15 +645,13 @@ namespace PridaBex
 
                 if (isRemoved == false)
                 {
-                    var contact = mo.Contact;
-                    Microsoft.Xna.Framework.Vector3 pos = new Microsoft.Xna.Framework.Vector3(contact.X, mo.Contact.Y, mo.Contact.Z);
+                    Microsoft.Xna.Framework.Vector3 pos = new Microsoft.Xna.Framework.Vector3(mo.Contact.X, mo.Contact.Y, mo.Contact.Z);
                     _packetWriter.Write(mo.Shoot);
                     _packetWriter.Write(mo.Distance);
                     _packetWriter.Write(pos);
                     _packetWriter.Write(mo.HP);
 
-                    bool t = mo.Actor == null;
-                    _packetWriter.Write(t);
+                    _packetWriter.Write(mo.Actor == null);
                     if (mo.Actor != null)
                     {
                         _packetWriter.Write(Converter.ToXna(mo.Actor.GlobalAngularVelocity));

@@ -40,7 +40,7 @@ namespace TestSimulation
             _network = session;
             // The script is read once here, when the simulation is built, and is later passed to
             // the ObjectManager in CreateScene.
-            _AI_Script = (lectureFichier(path));
+            _AI_Script = lectureFichier(path);
             _isTraining = isTraining;
         }
 
