@@ -451,8 +451,8 @@ namespace PridaBex
         {
             _scene.DayTime += timeStep / 100.0f;
             float intensity = (_scene.DayTime <= 0.5) ? (float)(Math.Pow((1.0f - _scene.DayTime * 2.0), 2.0)) : (float)(Math.Pow((_scene.DayTime - 0.5f) * 2.0, 2.0));
-            DirectionalLight l = (_scene.RootNode.GetChild("Light").GetEntity("DirectionalLight")) as DirectionalLight;
-            l.Color = new Microsoft.Xna.Framework.Graphics.Color(intensity, intensity, intensity);
+            DirectionalLight light = (_scene.RootNode.GetChild("Light").GetEntity("DirectionalLight")) as DirectionalLight;
+            light.Color = new Microsoft.Xna.Framework.Graphics.Color(intensity, intensity, intensity);
 
             for (int i = _pendingDestroyableObjects.Count - 1; i >= 0; i--)
             {
@@ -589,13 +589,13 @@ namespace PridaBex
                     Microsoft.Xna.Framework.Vector3 position = _packetReader.ReadVector3();
                     float HPs = _packetReader.ReadSingle();
 
-                    bool tmp = _packetReader.ReadBoolean();
+                    bool actorMissing = _packetReader.ReadBoolean();
 
                     Microsoft.Xna.Framework.Vector3 angularVelocity = new Microsoft.Xna.Framework.Vector3(0, 0, 0);
                     Microsoft.Xna.Framework.Vector3 centerOfMass = new Microsoft.Xna.Framework.Vector3(0, 0, 0);
                     Microsoft.Xna.Framework.Vector3 linearVelocity = new Microsoft.Xna.Framework.Vector3(0, 0, 0);
 
-                    if (tmp == false)
+                    if (actorMissing == false)
                     {
                         angularVelocity = _packetReader.ReadVector3();
                         centerOfMass = _packetReader.ReadVector3();
@@ -613,7 +613,7 @@ namespace PridaBex
                             mo.Contact = new Vector3(position.X, position.Y, position.Z);
                             mo.HP = HPs;
 
-                            if (tmp == false && mo.Actor != null)
+                            if (actorMissing == false && mo.Actor != null)
                             {
                                 mo.Actor.GlobalAngularVelocity = Converter.ToSimply(angularVelocity);
                                 mo.Actor.GlobalCenterOfMass = Converter.ToSimply(centerOfMass);
