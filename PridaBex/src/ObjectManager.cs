@@ -645,7 +645,7 @@ namespace PridaBex
 
                 if (isRemoved == false)
                 {
-                    Microsoft.Xna.Framework.Vector3 pos = new Microsoft.Xna.Framework.Vector3(mo.Contact.X, mo.Contact.Y, mo.Contact.Z);
+                    Microsoft.Xna.Framework.Vector3 pos = Converter.ToXna(mo.Contact);
                     _packetWriter.Write(mo.Shoot);
                     _packetWriter.Write(mo.Distance);
                     _packetWriter.Write(pos);
